@@ -29,7 +29,7 @@ namespace Fenlelix.Client
             // failed run is removed first.
             if (File.Exists(tmp)) File.Delete(tmp);
 
-            var folders = store.ListFolders(activeOnly: false).ToDictionary(f => f.Id);
+            var folders = store.ListFolders(includeDeleted: true).ToDictionary(f => f.Id);
             var works = store.ListWorksInTree();
             int chapterCount = 0, pictures = 0, missing = 0;
             // Keys are full entry paths (directory plus name). Case is ignored so "Story" and

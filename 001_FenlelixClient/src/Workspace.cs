@@ -368,7 +368,7 @@ public sealed class Workspace : IAsyncDisposable
     /// <summary>Create a work (or, with kind "doc", a document) pre-filled with imported chapters.
     /// No title inherits the kind default.</summary>
     public Guid ImportWork(Guid? folderId, string title, string kind,
-        IReadOnlyList<ImportChapter> chapters, string memo, DateTime? createdAtUtc)
+        IReadOnlyList<ImportChapter> chapters, string memo = "", DateTime? createdAtUtc = null)
     {
         var workId = Guid.NewGuid();
         Store.CreateWork(workId, Clean(title, kind == "doc" ? "새 문서" : "새 작품"), 0, 0, kind,

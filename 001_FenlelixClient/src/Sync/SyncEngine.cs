@@ -745,7 +745,7 @@ public sealed partial class SyncEngine : IAsyncDisposable
 
     private async Task RefetchOrderAsync(FenlelixApiClient api, Guid workId, CancellationToken ct)
     {
-        foreach (var c in await api.ListChaptersAsync(workId, deleted: false, ct))
+        foreach (var c in await api.ListChaptersAsync(workId, trash: false, ct))
         {
             var fields = JsonSerializer.SerializeToElement(new { sortKey = c.SortKey }, JsonCanon.Wire);
             _store.ApplyRemoteChapterField(c.Id, "sort", fields, c.SortRev, c.DeletedAtUtc);
