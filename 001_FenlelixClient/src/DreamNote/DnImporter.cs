@@ -65,6 +65,110 @@ public sealed partial class DnImporter(Workspace ws)
         return report;
     }
 
+    /// <summary>트리의 한 마디를 가져옵니다. 폴더는 같은 이름의 살아 있는 폴더를 다시 쓰고,
+    /// 항목은 매니페스트의 경로 키로 이미 가져온 것이면 건너뜁니다.</summary>
+    private void Walk(DnNode node, Guid? parentId, string parentPath,
+        Dictionary<string, int> keyCounts, HashSet<DnNode> included, string exportDir,
+        DnManifest manifest, DnImportReport report, IProgress<string>? progress)
+    {
+        if (!included.Contains(node)) return;
+        var name = Name(node);
+        // Siblings of the same name get "#2", "#3", … so each keeps its own key.
+        var path = parentPath + "/" + Safe(name);
+        var seen = keyCounts[path] = keyCounts.GetValueOrDefault(path) + 1;
+        var key = seen == 1 ? path : $"{path}#{seen}";
+        progress?.Report(name);
+
+        if (node.Kind == DnKinds.Folder)
+        {
+            var folderId = _ws.FindFolder(parentId, name);
+            if (folderId is null)
+            {
+                folderId = _ws.CreateFolder(parentId, name);
+                report.Folders++;
+            }
+            manifest.Folders[key] = folderId.Value;
+            foreach (var child in node.Children)
+                Walk(child, folderId, key, keyCounts, included, exportDir, manifest, report, progress);
+            return;
+        }
+
+        var item = node.Item;
+        if (item is null || item.Error is not null)
+            report.Warnings.Add($"「{name}」: {item?.Error ?? "내용이 없어"} 가져오지 못했습니다.");
+        else if (manifest.Items.TryGetValue(key, out var prevId)
+                 && _ws.Store.GetWork(prevId) is { DeletedAt: null })
+        {
+            report.Skipped++;
+            if (node.Kind == DnKinds.Image) RefreshImageDocument(prevId, item, exportDir, report);
+            else RestoreTitles(prevId, item, report);
+        }
+        else
+        {
+            manifest.Items[key] = ImportItem(node.Kind, name, item, parentId, exportDir, report);
+        }
+        foreach (var child in node.Children)
+            Walk(child, parentId, parentPath, keyCounts, included, exportDir, manifest, report, progress);
+    }
+
+    /// <summary>작품·메모·그림 항목 하나를 만들고 그 그림들을 갤러리에 넣습니다.</summary>
+    private Guid ImportItem(string kind, string name, DnItem item, Guid? parentId,
+        string exportDir, DnImportReport report)
+    {
+        var chapters = new List<ImportChapter>();
+        var pictures = new List<IReadOnlyList<RtfPicture>>();
+        if (kind == DnKinds.Image)
+        {
+            chapters.Add(new ImportChapter("", ImageDocumentBody(item)));
+            pictures.Add([]);
+        }
+        else
+        {
+            foreach (var ch in item.Chapters)
+            {
+                var parts = SplitIfLong(Body(ch, name, report, out var pics));
+                for (var i = 0; i < parts.Count; i++)
+                {
+                    chapters.Add(new ImportChapter(i == 0 ? ch.Title : $"{ch.Title} ({i + 1})", parts[i],
+                        i == 0 ? ChapterMemo(ch) : "", ch.CreatedAtUtc));
+                    pictures.Add(i == 0 ? pics : []);
+                }
+            }
+        }
+        var workId = _ws.ImportWork(parentId, name,
+            kind == DnKinds.Image ? WorkKinds.Image : kind == DnKinds.Document ? WorkKinds.Memo : WorkKinds.Work,
+            chapters, WorkMemo(item), item.Chapters.FirstOrDefault()?.CreatedAtUtc);
+        var chapterIds = _ws.Store.ListChapters(workId).Select(c => c.Id).ToList();
+        for (var i = 0; i < pictures.Count && i < chapterIds.Count; i++)
+            for (var k = 0; k < pictures[i].Count; k++)
+            {
+                _ws.AddImage(workId, pictures[i][k].Data, $"그림 {k + 1}.{pictures[i][k].Extension}", chapterIds[i]);
+                report.Images++;
+            }
+        foreach (var img in item.Images)
+        {
+            try
+            {
+                _ws.AddImage(workId, File.ReadAllBytes(ExportFile(exportDir, img.Path)),
+                    img.FileName, createdAt: DnParse.KeyTime(img.FileName));
+                report.Images++;
+            }
+            catch (Exception ex) when (ex is IOException
+                or UnauthorizedAccessException or InvalidOperationException
+                or ArgumentException)
+            {
+                report.Warnings.Add($"「{name}」 그림 {img.FileName}: {ex.Message}");
+            }
+        }
+        if (kind == DnKinds.Work) report.Works++;
+        else if (kind == DnKinds.Document) report.Documents++;
+        report.Chapters += chapters.Count;
+        var chars = _ws.Store.WorkCharTotal(workId);
+        report.Chars += chars;
+        report.Lines.Add($"{(kind == DnKinds.Work ? "작품" : kind == DnKinds.Document ? "메모" : "이미지")} 「{name}」 글 {chapters.Count}개, {chars:N0}자");
+        return workId;
+    }
+
     /// <summary>어느 항목에도 연결되지 않은 그림을 「드림노트 그림 모음」 문서로 모읍니다.
     /// 앞서 만든 그 문서가 남아 있고 지워지지 않았으면 다시 만들지 않습니다.
     /// 읽지 못한 그림은 경고로 남깁니다.</summary>
