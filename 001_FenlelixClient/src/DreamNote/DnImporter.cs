@@ -162,7 +162,7 @@ public sealed partial class DnImporter(Workspace ws)
         }
         if (kind == DnKinds.Work) report.Works++;
         else if (kind == DnKinds.Document) report.Documents++;
-        report.Chapters += chapters.Count;
+        if (kind != DnKinds.Image) report.Chapters += chapters.Count;
         var chars = _ws.Store.WorkCharTotal(workId);
         report.Chars += chars;
         report.Lines.Add($"{(kind == DnKinds.Work ? "작품" : kind == DnKinds.Document ? "메모" : "이미지")} 「{name}」 글 {chapters.Count}개, {chars:N0}자");
