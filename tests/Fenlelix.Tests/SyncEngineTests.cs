@@ -172,4 +172,19 @@ public class SyncEngineTests
         Assert.Equal(SyncState.Offline, offline.Sync.Status.State);
         Assert.Equal(2, offline.Sync.Status.Pending);
     }
+
+    [Fact]
+    public async Task A_started_engine_syncs_on_the_server_s_event_hints()
+    {
+        await using var stub = await Stub.StartAsync();
+        var (a, _) = await DeviceAsync(stub);
+        await using var b = Temp.Workspace();
+        b.Sync.Attach(await stub.SignInAsync("a@b.c", b.DeviceId), owns: true, streaming: true);
+        b.Sync.Start();
+        for (var i = 0; i < 100 && b.Sync.Status.State != SyncState.Online; i++) await Task.Delay(100);
+        var work = a.CreateWork("작품");                                // polling waits 20 s: only a hint brings it sooner
+        await SyncAsync(a);
+        for (var i = 0; i < 150 && b.Store.GetWork(work) is null; i++) await Task.Delay(100);
+        Assert.Equal("작품", b.Store.GetWork(work)?.Title);
+    }
 }

@@ -164,9 +164,8 @@ public sealed partial class LocalStore
     /// <summary>Trashes (or, purged, removes) an item the server no longer holds live; its queued edits go.</summary>
     public ApplyResult ApplyTombstone(string entity, Guid id, bool purged) => Locked(() =>
     {
-        var dropped = DropEdits(id);
         var changed = purged ? Remove(entity, id) : SetDeleted(entity, id, DateTime.UtcNow);
-        return new ApplyResult(changed ? ApplyOutcome.Applied : ApplyOutcome.Skipped, dropped, changed);
+        return new ApplyResult(changed ? ApplyOutcome.Applied : ApplyOutcome.Skipped, changed && DropEdits(id), changed);
     });
 
     /// <summary>
