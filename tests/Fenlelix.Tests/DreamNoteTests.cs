@@ -113,6 +113,16 @@ public class DreamNoteTests
         var longWork = ws.Store.ListWorks().Single(w => w.Title == "긴 글").Id;
         Assert.Equal(["긴 장", "긴 장 (2)"], ws.Store.ListChapters(longWork).Select(c => c.Title));
         Assert.Equal(200_000, ws.Store.WorkCharTotal(longWork));
+
+        // A known image item whose pictures changed to a file that is not there: a warning, not a failed import.
+        dir = Export(Item("image", "바뀐 그림", new DnItem { Images = [new() { FileName = "p.png", Path = "Image/p.png" }] }));
+        var manifest = new DnManifest();
+        new DnImporter(ws).Import(DnExport.Load(dir), dir, manifest);
+        var changed = DnExport.Load(dir);
+        changed.Tree[0].Item!.Images = [new() { FileName = "gone.png", Path = "Image/gone.png" }];
+        var refreshed = new DnImporter(ws).Import(changed, dir, manifest);
+        Assert.Equal(1, refreshed.Skipped);
+        Assert.Contains("gone.png", Assert.Single(refreshed.Warnings));
     }
 
     [Fact]

@@ -100,8 +100,15 @@ public sealed partial class DnImporter(Workspace ws)
                  && _ws.Store.GetWork(prevId) is { DeletedAt: null })
         {
             report.Skipped++;
-            if (node.Kind == DnKinds.Image) RefreshImageDocument(prevId, item, exportDir, report);
-            else RestoreTitles(prevId, item, report);
+            try
+            {
+                if (node.Kind == DnKinds.Image) RefreshImageDocument(prevId, item, exportDir, report);
+                else RestoreTitles(prevId, item, report);
+            }
+            catch (Exception ex) when (IsReadFailure(ex))
+            {
+                report.Warnings.Add($"「{name}」: {ex.Message}");
+            }
         }
         else
         {
@@ -153,9 +160,7 @@ public sealed partial class DnImporter(Workspace ws)
                     img.FileName, createdAt: DnParse.KeyTime(img.FileName));
                 report.Images++;
             }
-            catch (Exception ex) when (ex is IOException
-                or UnauthorizedAccessException or InvalidOperationException
-                or ArgumentException)
+            catch (Exception ex) when (IsReadFailure(ex))
             {
                 report.Warnings.Add($"「{name}」 그림 {img.FileName}: {ex.Message}");
             }
@@ -209,9 +214,7 @@ public sealed partial class DnImporter(Workspace ws)
                     img.FileName, createdAt: DnParse.KeyTime(img.FileName));
                 report.Images++;
             }
-            catch (Exception ex) when (ex is IOException
-                or UnauthorizedAccessException or InvalidOperationException
-                or ArgumentException)
+            catch (Exception ex) when (IsReadFailure(ex))
             {
                 report.Warnings.Add($"그림 {img.FileName}: {ex.Message}");
             }
@@ -219,6 +222,11 @@ public sealed partial class DnImporter(Workspace ws)
         // Counts every loose picture found, including any that failed and only produced a warning.
         report.Lines.Add($"문서 「{LooseImagesTitle}」 그림 {loose.Count}개");
     }
+
+    /// <summary>그림 하나를 읽거나 넣지 못한 실패: 경고로 남기고 가져오기를 이어 갑니다.</summary>
+    private static bool IsReadFailure(Exception ex) => ex is IOException
+        or UnauthorizedAccessException or InvalidOperationException
+        or ArgumentException;
 
     private static bool MarkIncluded(DnNode node, DnImportOptions options,
         HashSet<DnNode> included)
