@@ -164,9 +164,9 @@ public static class ManuscriptExport
                 }
                 else
                 {
-                    // Later paragraphs of one item are indented to align under the item text past
-                    // its marker.
-                    if (!firstChild && markdown) sb.Append('\n').Append(new string(' ', depth * 2 + 2));
+                    // Later paragraphs of one item start on a new line; in Markdown they are indented
+                    // to align under the item text past its marker.
+                    if (!firstChild) sb.Append('\n').Append(new string(' ', markdown ? depth * 2 + 2 : 0));
                     firstChild = false;
                     AppendBlock(child, sb, markdown);
                 }

@@ -34,7 +34,7 @@ public class ContractsTests
         {"type":"doc","content":[
           {"type":"heading","attrs":{"level":5},"content":[{"type":"text","text":"장"}]},
           {"type":"paragraph","content":[{"type":"text","text":"굵게","marks":[{"type":"bold"},{"type":"italic"}]},{"type":"hardBreak"},{"type":"text","text":"끝"}]},
-          {"type":"bulletList","content":[{"type":"listItem","content":[{"type":"paragraph","content":[{"type":"text","text":"하나"}]},
+          {"type":"bulletList","content":[{"type":"listItem","content":[{"type":"paragraph","content":[{"type":"text","text":"하나"}]},{"type":"paragraph","content":[{"type":"text","text":"하나-b"}]},
             {"type":"orderedList","content":[{"type":"listItem","content":[{"type":"paragraph","content":[{"type":"text","text":"둘"}]}]}]}]}]},
           {"type":"blockquote","content":[{"type":"paragraph","content":[{"type":"text","text":"인용"}]}]},
           {"type":"horizontalRule"}]}
@@ -43,7 +43,7 @@ public class ContractsTests
     [Fact]
     public void Manuscript_export_writes_plain_text_and_markdown()
     {
-        Assert.Equal("장\n굵게\n끝\n하나\n둘\n인용\n———", ManuscriptExport.ToPlainText(Rich));
+        Assert.Equal("장\n굵게\n끝\n하나\n하나-b\n둘\n인용\n———", ManuscriptExport.ToPlainText(Rich));
         Assert.Equal("\uFEFF장", ManuscriptExport.ToPlainText(PlainTextDocument.FromPlainText("장"), windowsBom: true));
         Assert.Equal("\uFEFF1장\n\na\n\n****\n\nb",
             ManuscriptExport.ToPlainTextWork([(" 1장 ", PlainTextDocument.FromPlainText("a")), ("  ", PlainTextDocument.FromPlainText("b"))]));
@@ -51,7 +51,7 @@ public class ContractsTests
         var id = Guid.Parse("11111111-2222-3333-4444-555555555555");
         var md = ManuscriptExport.ToMarkdown("작품: 하나", id, "첫 장", "draft", Rich);
         Assert.Equal("---\ntitle: 첫 장\nstatus: draft\nwork: \"작품: 하나\"\nid: " + id + "\n---\n\n"
-            + "### 장\n***굵게***\n끝\n- 하나\n  1. 둘\n> 인용\n---", md.Replace("\r\n", "\n"));
+            + "### 장\n***굵게***\n끝\n- 하나\n  하나-b\n  1. 둘\n> 인용\n---", md.Replace("\r\n", "\n"));
         var work = ManuscriptExport.ToMarkdownWork("w", [(id, "a", "done", Rich), (id, "b", "draft", Rich)]);
         Assert.Equal(2, work.Split("status: ").Length - 1);
         Assert.Contains("\n\n---\ntitle: b", work.Replace("\r\n", "\n"));

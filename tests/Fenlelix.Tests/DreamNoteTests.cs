@@ -97,6 +97,15 @@ public class DreamNoteTests
         var only = new DnImporter(ws).Import(DnExport.Load(dir), dir, new DnManifest(), new DnImportOptions { OnlyTitle = " 메모 " });
         Assert.Equal((1, 0, 1), (only.Folders, only.Works, only.Documents));
         Assert.Equal(["메모"], ws.Store.ListWorks().Select(w => w.Title));
+        Assert.Equal(new DateTime(2023, 12, 13, 3, 46, 2, DateTimeKind.Utc), DnParse.KeyTime("2023-12-13_12-46-02-0443+09:00"));
+
+        // Same-named sibling folders: the key of "q" doesn't hang on the title filter, so the full import skips it.
+        var twins = Temp.Workspace();
+        dir = Export(new DnNode { Text = "쌍둥이", Kind = "folder", Children = [Item("doc", "p", new DnItem { Chapters = [new() { Text = "p" }] })] },
+            new DnNode { Text = "쌍둥이", Kind = "folder", Children = [Item("doc", "q", new DnItem { Chapters = [new() { Text = "q" }] })] });
+        var twinManifest = new DnManifest();
+        new DnImporter(twins).Import(DnExport.Load(dir), dir, twinManifest, new DnImportOptions { OnlyTitle = "q" });
+        Assert.Equal((1, 1), (new DnImporter(twins).Import(DnExport.Load(dir), dir, twinManifest).Skipped, twins.Store.ListWorks().Count(w => w.Title == "q")));
 
         var paragraph = new string('가', 100_000);
         dir = Export(
@@ -150,5 +159,7 @@ public class DreamNoteTests
         Assert.Equal("png", picture.Extension);
         Assert.Equal([0x89, 0x50, 0x4E, 0x47], picture.Data);
         Assert.True(RtfDocument.HasFormatting(result));
+        // A code page .NET doesn't have falls back to the default page.
+        Assert.Equal("가", RtfDocument.Convert(@"{\rtf1\ansi\ansicpg1234 \'b0\'a1}").PlainText);
     }
 }

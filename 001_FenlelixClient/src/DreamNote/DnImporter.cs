@@ -71,12 +71,13 @@ public sealed partial class DnImporter(Workspace ws)
         Dictionary<string, int> keyCounts, HashSet<DnNode> included, string exportDir,
         DnManifest manifest, DnImportReport report, IProgress<string>? progress)
     {
-        if (!included.Contains(node)) return;
         var name = Name(node);
-        // Siblings of the same name get "#2", "#3", … so each keeps its own key.
+        // Siblings of the same name get "#2", "#3", … so each keeps its own key, counted among
+        // all siblings so that a node's key doesn't hang on the options.
         var path = parentPath + "/" + Safe(name);
         var seen = keyCounts[path] = keyCounts.GetValueOrDefault(path) + 1;
         var key = seen == 1 ? path : $"{path}#{seen}";
+        if (!included.Contains(node)) return;
         progress?.Report(name);
 
         if (node.Kind == DnKinds.Folder)

@@ -12,7 +12,7 @@ public static partial class DnParse
     [GeneratedRegex(@"^\s*(?<n>\d+)(?:\.\s?|\s+|$)(?<t>.*)$", RegexOptions.Singleline)]
     private static partial Regex LabelRegex();
 
-    [GeneratedRegex(@"^(?<d>\d{4}-\d{2}-\d{2})_(?<t>\d{2}-\d{2}-\d{2})")]
+    [GeneratedRegex(@"^(?<d>\d{4}-\d{2}-\d{2})_(?<t>\d{2}-\d{2}-\d{2})(?:-\d+(?![\d:]))?(?<o>[+-]\d{2}:\d{2})?")]
     private static partial Regex KeyRegex();
 
     /// <summary>라벨에서 번호를 뗀 제목. 번호가 index와 안 맞으면 원문을 안 건드린다.</summary>
@@ -45,9 +45,12 @@ public static partial class DnParse
         if (key is null) return null;
         var m = KeyRegex().Match(key);
         if (!m.Success) return null;
-        // Only the date and seconds are read, so the fractional part and the offset in the key are
-        // ignored. The time is taken as machine-local, not in the key's own offset.
+        // The fractional part is not read. The time is in the key's own offset; a key without
+        // one is taken as machine-local.
         var local = m.Groups["d"].Value + " " + m.Groups["t"].Value.Replace('-', ':');
+        if (m.Groups["o"].Success)
+            return DateTimeOffset.TryParseExact(local + m.Groups["o"].Value, "yyyy-MM-dd HH:mm:sszzz",
+                CultureInfo.InvariantCulture, DateTimeStyles.None, out var at) ? at.UtcDateTime : null;
         return DateTime.TryParseExact(local, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture,
             DateTimeStyles.AssumeLocal, out var dt) ? dt.ToUniversalTime() : null;
     }

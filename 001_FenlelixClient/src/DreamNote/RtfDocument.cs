@@ -50,7 +50,7 @@ public static class RtfDocument
             string text;
             // An unknown code page number falls back to the default page.
             try { text = Encoding.GetEncoding(st.CodePage > 0 ? st.CodePage : defaultCodePage).GetString([.. pendingBytes]); }
-            catch (ArgumentException) { text = Encoding.GetEncoding(defaultCodePage).GetString([.. pendingBytes]); }
+            catch (Exception ex) when (ex is ArgumentException or NotSupportedException) { text = Encoding.GetEncoding(defaultCodePage).GetString([.. pendingBytes]); }
             pendingBytes.Clear();
             AddText(text);
         }
