@@ -1,6 +1,7 @@
 // Stand-in for the maker's sync server: one account's library, devices and change log, held in memory.
 // Every accepted write takes the next sequence number, which is also the written field's new revision, and is
-// one PullChange in the shapes of shared/pull-changes.md. Callers hold the server's one lock.
+// one PullChange: the PushOp's value of the written field, or the whole item for a create or restore. Callers
+// hold the server's one lock.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;

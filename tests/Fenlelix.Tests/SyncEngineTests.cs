@@ -110,12 +110,13 @@ public class SyncEngineTests
         await SyncAsync(a, b);
         Assert.Null(b.Store.GetChapter(second));
 
-        var picture = a.AddImage(work, [1, 2, 3], "a.png");
         var first = a.Store.ListChapters(work)[0].Id;
+        var picture = a.AddImage(work, [1, 2, 3], "a.png", first);
         a.TickStats(work, false);
         a.SaveBody(first, Doc("가나다"), a.Store.LocalVersion(first, "body"));
         a.TickStats(work, false);
         await SyncAsync(a, b);
+        Assert.Contains(bSeen, s => s.Images.Contains(first));
         var path = await b.EnsureImageFileAsync(picture);
         Assert.Equal([1, 2, 3], File.ReadAllBytes(path!));
         Assert.Equal(path, b.Store.GetImage(picture)!.LocalPath);
@@ -148,7 +149,7 @@ public class SyncEngineTests
         // An edit of a chapter trashed elsewhere is refused and the chapter follows the server.
         a.DeleteChapter(two);
         await SyncAsync(a);
-        b.SaveTitle(two, "늦은 제목", b.Store.LocalVersion(two, "title"));
+        b.SaveBody(two, Doc("B의 늦은 수정"), b.Store.LocalVersion(two, "body"));
         // A reorder against an old revision is refused and the server's order is taken.
         a.MoveChapter(work, three, 0);
         await SyncAsync(a);
@@ -159,6 +160,10 @@ public class SyncEngineTests
         Assert.NotNull(b.Store.GetChapter(two)!.DeletedAt);
         Assert.Equal(a.Store.ListChapters(work).Select(c => c.Id), b.Store.ListChapters(work).Select(c => c.Id));
         Assert.Equal(0, b.Sync.Status.Pending);
+        // Restored elsewhere, it comes back with the server's body, not the refused edit.
+        Assert.True(a.RestoreChapter(two));
+        await SyncAsync(a, b);
+        Assert.Equal(a.Store.GetChapter(two)!.BodyJson, b.Store.GetChapter(two)!.BodyJson);
 
         await a.Api!.RevokeDeviceAsync(b.DeviceId);
         Assert.False(await b.Sync.SyncNowAsync());

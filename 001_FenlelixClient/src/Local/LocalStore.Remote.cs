@@ -23,7 +23,7 @@ public sealed partial class LocalStore
 
     /// <summary>
     /// One chapter field from the server, its value under the PushOp's property name in <paramref name="fields"/>.
-    /// The pseudo fields "delete" and "restore" move the chapter into or out of the trash.
+    /// The pseudo fields "delete" and "restore" move the chapter into or out of the trash; a restore carries the whole chapter.
     /// </summary>
     public ApplyResult ApplyRemoteChapterField(Guid id, string field, JsonElement fields, long rev, DateTime? deletedAt) => Locked(() =>
     {
@@ -33,6 +33,9 @@ public sealed partial class LocalStore
             if ((chapter.DeletedAt is null) == (deletedAt is null)) return new ApplyResult(ApplyOutcome.Skipped);
             var dropped = deletedAt is not null && DropEdits(id);
             SetDeleted("chapter", id, deletedAt);
+            // A restored chapter comes back whole: each field with no queued edit takes the server's value.
+            if (deletedAt is null)
+                foreach (var f in ChapterFields.Where(f => !Pending(id, f, OutboxKinds.Field))) Take(chapter, f, fields);
             return new ApplyResult(ApplyOutcome.Applied, dropped, true);
         }
         if (rev <= chapter.RevOf(field)) return new ApplyResult(ApplyOutcome.Skipped);
@@ -40,6 +43,14 @@ public sealed partial class LocalStore
         // A queued edit stays and goes with the next push; a reorder would only be refused, so the server's order wins.
         if (queued is { Error: null } && field != "sort") return new ApplyResult(ApplyOutcome.Skipped);
         if (queued is not null) CompleteOp(queued.Seq);
+        if (!Take(chapter, field, fields)) return new ApplyResult(ApplyOutcome.Skipped);
+        SetRev("chapter", id, field, rev);
+        return new ApplyResult(ApplyOutcome.Applied, queued is not null);
+    });
+
+    /// <summary>Sets one chapter field to the server's value and raises its local version.</summary>
+    private bool Take(LocalChapter chapter, string field, JsonElement fields)
+    {
         switch (field)
         {
             case "title": chapter.Title = fields.GetProperty("title").GetString() ?? ""; break;
@@ -51,13 +62,12 @@ public sealed partial class LocalStore
                 chapter.BodyJson = DocOps.Canonical(fields.GetProperty("bodyJson").GetRawText());
                 chapter.CharCount = CountChars(chapter.BodyJson);
                 break;
-            default: return new ApplyResult(ApplyOutcome.Skipped);
+            default: return false;
         }
         chapter.UpdatedAt = DateTime.UtcNow;
-        SetRev("chapter", id, field, rev);
-        Bump(id, field);
-        return new ApplyResult(ApplyOutcome.Applied, queued is not null);
-    });
+        Bump(chapter.Id, field);
+        return true;
+    }
 
     /// <summary>A whole chapter from the server: added when missing, else merged field by field.</summary>
     public ApplyResult ApplyRemoteChapter(ChapterDetail d) => Locked(() =>
@@ -90,8 +100,9 @@ public sealed partial class LocalStore
     });
 
     /// <summary>
-    /// A work from the server. Each field group (meta, place, memo) is taken when its revision is newer and no
-    /// local edit of it waits; a whole work also carries its trash state, and is added when missing.
+    /// A work from the server. Each field group (meta, place, memo) is taken when its revision is newer (or the work
+    /// comes back whole from the trash) and no local edit of it waits; a whole work also carries its trash state,
+    /// and is added when missing.
     /// </summary>
     public ApplyResult ApplyRemoteWork(WorkDetail d, bool whole) => Locked(() =>
     {
@@ -105,10 +116,11 @@ public sealed partial class LocalStore
             return new ApplyResult(ApplyOutcome.Applied, false, true);
         }
         var w = old;
-        if (Newer(d.Id, "meta", d.MetaRev, w.MetaRev))
+        var back = whole && old.DeletedAt is not null && d.DeletedAtUtc is null;
+        if (Newer(d.Id, "meta", d.MetaRev, w.MetaRev, back))
             w = w with { Title = d.Title, DailyGoal = d.DailyGoalChars, Target = d.TargetChars, Kind = d.Kind, MetaRev = d.MetaRev };
-        if (Newer(d.Id, "place", d.PlaceRev, w.PlaceRev)) w = w with { FolderId = d.FolderId, SortKey = d.SortKey, PlaceRev = d.PlaceRev };
-        if (Newer(d.Id, "memo", d.MemoRev, w.MemoRev)) w = w with { Memo = d.MemoText, MemoRev = d.MemoRev };
+        if (Newer(d.Id, "place", d.PlaceRev, w.PlaceRev, back)) w = w with { FolderId = d.FolderId, SortKey = d.SortKey, PlaceRev = d.PlaceRev };
+        if (Newer(d.Id, "memo", d.MemoRev, w.MemoRev, back)) w = w with { Memo = d.MemoText, MemoRev = d.MemoRev };
         var trashed = whole && (w.DeletedAt is null) != (d.DeletedAtUtc is null);
         if (trashed) w = w with { DeletedAt = d.DeletedAtUtc };
         if (w == old) return new ApplyResult(ApplyOutcome.Skipped);
@@ -129,8 +141,9 @@ public sealed partial class LocalStore
             return new ApplyResult(ApplyOutcome.Applied, false, true);
         }
         var f = old;
-        if (Newer(d.Id, "title", d.TitleRev, f.TitleRev)) f = f with { Title = d.Title, TitleRev = d.TitleRev };
-        if (Newer(d.Id, "place", d.PlaceRev, f.PlaceRev)) f = f with { ParentId = d.ParentId, SortKey = d.SortKey, PlaceRev = d.PlaceRev };
+        var back = whole && old.DeletedAt is not null && d.DeletedAtUtc is null;
+        if (Newer(d.Id, "title", d.TitleRev, f.TitleRev, back)) f = f with { Title = d.Title, TitleRev = d.TitleRev };
+        if (Newer(d.Id, "place", d.PlaceRev, f.PlaceRev, back)) f = f with { ParentId = d.ParentId, SortKey = d.SortKey, PlaceRev = d.PlaceRev };
         var trashed = whole && (f.DeletedAt is null) != (d.DeletedAtUtc is null);
         if (trashed) f = f with { DeletedAt = d.DeletedAtUtc };
         if (f == old) return new ApplyResult(ApplyOutcome.Skipped);
@@ -197,9 +210,10 @@ public sealed partial class LocalStore
         Queue(OutboxKinds.Field, "work", row.EntityId, "meta", metaRev);
     });
 
-    private bool Newer(Guid id, string field, long remote, long local)
+    /// <summary>Taken when newer, or back whole from the trash, and no local edit of it waits.</summary>
+    private bool Newer(Guid id, string field, long remote, long local, bool back)
     {
-        if (remote <= local || Pending(id, field, OutboxKinds.Field)) return false;
+        if (remote <= local && !back || Pending(id, field, OutboxKinds.Field)) return false;
         Bump(id, field);
         return true;
     }

@@ -6,7 +6,8 @@ namespace Fenlelix.Client.Sync;
 
 public sealed partial class SyncEngine
 {
-    /// Applies one pulled change (shapes in pull-changes.md) and records what it changed for the screens.
+    /// Applies one pulled change (a field change carries the PushOp's value of that field, a create or restore the
+    /// whole item) and records what it changed for the screens.
     private async Task ApplyAsync(FenlelixApiClient api, PullChange change, RemoteChangeSet changes, CancellationToken ct)
     {
         // The server kept the overwritten text of this device in a snapshot.
@@ -18,8 +19,11 @@ public sealed partial class SyncEngine
         switch (change.Entity, change.Field)
         {
             case (_, "purge"):
-                if (_store.ApplyTombstone(change.Entity, change.Id, true).Outcome == ApplyOutcome.Applied) Mark(change, changes);
+            {
+                var held = _store.GetImage(change.Id);
+                if (_store.ApplyTombstone(change.Entity, change.Id, true).Outcome == ApplyOutcome.Applied) Mark(change, changes, held);
                 break;
+            }
             case ("work" or "folder" or "image", "delete"):
                 if (_store.ApplyTombstone(change.Entity, change.Id, false).Outcome == ApplyOutcome.Applied) Mark(change, changes);
                 break;
@@ -94,8 +98,8 @@ public sealed partial class SyncEngine
             });
     }
 
-    /// Records an applied change of a work, folder, image or stat.
-    private static void Mark(PullChange change, RemoteChangeSet changes)
+    /// Records an applied change of a work, folder, image or stat; a purged image comes as the store held it.
+    private void Mark(PullChange change, RemoteChangeSet changes, LocalImage? image = null)
     {
         switch (change.Entity)
         {
@@ -111,7 +115,10 @@ public sealed partial class SyncEngine
                 changes.Tree = true;
                 break;
             case "image":
-                changes.Images.Add(change.ParentId ?? change.Id);
+                // The chapter whose pictures changed; an image on no chapter changes its work.
+                image ??= _store.GetImage(change.Id);
+                if (image?.ChapterId is { } chapterId) changes.Images.Add(chapterId);
+                else changes.Works.Add(image?.WorkId ?? change.ParentId ?? change.Id);
                 break;
             case "stat":
                 changes.Stats = true;
