@@ -130,6 +130,8 @@ public sealed class Account
 
     private PushOpResult ChapterField(Guid device, PushOp op)
     {
+        if (Chapters.GetValueOrDefault(op.Id ?? Guid.Empty) is { DeletedAtUtc: not null } trashed && op.Field is "title" or "memo" or "body")
+            KeepRefused(device, trashed, op);
         var c = Live(Chapters, op.Id, "chapter", x => x.DeletedAtUtc);
         var field = op.Field ?? "";
         var rev = NextRev;
@@ -452,6 +454,20 @@ public sealed class Account
         };
         Snapshots[snapshot.Id] = snapshot;
         return snapshot.Id;
+    }
+
+    /// <summary>
+    /// Keeps a text write refused because its chapter is in the trash: the chapter with the refused value in place of
+    /// the stored one. A resend of the same write finds its copy and keeps no second one.
+    /// </summary>
+    private void KeepRefused(Guid device, ChapterDetail c, PushOp op)
+    {
+        var title = op.Field == "title" ? op.Title ?? "" : c.Title;
+        var memo = op.Field == "memo" ? op.MemoText ?? "" : c.MemoText;
+        var body = op.Field == "body" ? Body(op.BodyJson) : c.BodyJson;
+        if (!Snapshots.Values.Any(s => s.ChapterId == c.Id && s.DeviceId == device && s.Trigger == "rejected"
+                && s.Field == op.Field && s.Title == title && s.MemoText == memo && s.BodyJson == body))
+            Keep(device, c.Id, "rejected", op.Field!, title, memo, body);
     }
 
     private static T Live<T>(Dictionary<Guid, T> table, Guid? id, string entity, Func<T, DateTime?> deletedAt)

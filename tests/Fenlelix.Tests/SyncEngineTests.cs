@@ -160,6 +160,8 @@ public class SyncEngineTests
         Assert.NotNull(b.Store.GetChapter(two)!.DeletedAt);
         Assert.Equal(a.Store.ListChapters(work).Select(c => c.Id), b.Store.ListChapters(work).Select(c => c.Id));
         Assert.Equal(0, b.Sync.Status.Pending);
+        var kept = Assert.Single((await a.Api!.ListSnapshotsAsync(two))!);   // once, though B resent the edit alone
+        Assert.Equal(("B의 늦은 수정", b.DeviceId), (PlainTextDocument.ToPlainText((await a.Api.GetSnapshotAsync(kept.Id))!.BodyJson), kept.DeviceId));
         // Restored elsewhere, it comes back with the server's body, not the refused edit.
         Assert.True(a.RestoreChapter(two));
         await SyncAsync(a, b);
