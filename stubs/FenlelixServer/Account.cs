@@ -464,7 +464,7 @@ public sealed class Account
     {
         var title = op.Field == "title" ? op.Title ?? "" : c.Title;
         var memo = op.Field == "memo" ? op.MemoText ?? "" : c.MemoText;
-        var body = op.Field == "body" ? Body(op.BodyJson) : c.BodyJson;
+        var body = op.Field == "body" ? Canonical(op.BodyJson) : c.BodyJson;   // kept whatever its size, then refused
         if (!Snapshots.Values.Any(s => s.ChapterId == c.Id && s.DeviceId == device && s.Trigger == "rejected"
                 && s.Field == op.Field && s.Title == title && s.MemoText == memo && s.BodyJson == body))
             Keep(device, c.Id, "rejected", op.Field!, title, memo, body);
@@ -477,9 +477,12 @@ public sealed class Account
         return item;
     }
 
+    private static string Canonical(JsonElement? element) =>
+        DocOps.Canonical(element is { ValueKind: JsonValueKind.Object } e ? e.GetRawText() : "");
+
     private static string Body(JsonElement? element)
     {
-        var body = DocOps.Canonical(element is { ValueKind: JsonValueKind.Object } e ? e.GetRawText() : "");
+        var body = Canonical(element);
         if (Encoding.UTF8.GetByteCount(body) > DocumentLimits.BodyJsonMaxBytes)
             throw new StubError(413, "body_too_large", "the body is over the size limit");
         return body;
