@@ -50,13 +50,13 @@ namespace Fenlelix.Client
                         // 이미지 작품: 그림(+ 글 + 이미지 메모)을 나란히 둔다
                         var name = Unique(used, parent, Safe(w.Title, "이미지"));
                         // The first picture takes the plain name. Later ones get a suffix, e.g.
-                        // index 1 becomes "name (2).png".
+                        // index 1 becomes "name (2).png", kept unique among the names used so far.
                         foreach (var (img, i) in store.ListImages(w.Id).Select((img, i) => (img, i)))
                         {
                             var path = img.LocalPath;
                             if (path is not null && File.Exists(path))
                             {
-                                zip.CreateEntryFromFile(path, parent + name + (i > 0 ? $" ({i + 1})" : "") + Path.GetExtension(img.FileName),
+                                zip.CreateEntryFromFile(path, parent + (i > 0 ? Unique(used, parent, $"{name} ({i + 1})") : name) + Path.GetExtension(img.FileName),
                                     CompressionLevel.NoCompression);
                                 pictures++;
                             }

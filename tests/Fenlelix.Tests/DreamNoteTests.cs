@@ -124,14 +124,20 @@ public class DreamNoteTests
         Assert.Equal(200_000, ws.Store.WorkCharTotal(longWork));
 
         // A known image item whose pictures changed to a file that is not there: a warning, not a failed import.
-        dir = Export(Item("image", "바뀐 그림", new DnItem { Images = [new() { FileName = "p.png", Path = "Image/p.png" }] }));
+        dir = Export(Item("image", "바뀐 그림", new DnItem { Images = [new() { FileName = "p.png", Path = "Image/p.png", Url = "http://example.com/p" }] }));
         var manifest = new DnManifest();
         new DnImporter(ws).Import(DnExport.Load(dir), dir, manifest);
+        var page = ws.Store.ListChapters(ws.Store.ListWorks().Single(w => w.Title == "바뀐 그림").Id)[0].Id;
+        ws.SaveBody(page, PlainTextDocument.FromPlainText("원본 주소: http://example.com/p\n내 메모"), ws.Store.LocalVersion(page, "body"));
         var changed = DnExport.Load(dir);
         changed.Tree[0].Item!.Images = [new() { FileName = "gone.png", Path = "Image/gone.png" }];
         var refreshed = new DnImporter(ws).Import(changed, dir, manifest);
         Assert.Equal(1, refreshed.Skipped);
         Assert.Contains("gone.png", Assert.Single(refreshed.Warnings));
+        // Pictures that change again: the notes the user wrote under the addresses stay.
+        changed.Tree[0].Item!.Images = [new() { FileName = "loose.png", Path = "Image/loose.png" }];
+        new DnImporter(ws).Import(changed, dir, manifest);
+        Assert.Equal("원본 주소: http://example.com/p\n내 메모", PlainTextDocument.ToPlainText(ws.Store.GetChapter(page)!.BodyJson));
     }
 
     [Fact]

@@ -166,6 +166,13 @@ public class SyncEngineTests
         Assert.True(a.RestoreChapter(two));
         await SyncAsync(a, b);
         Assert.Equal(a.Store.GetChapter(two)!.BodyJson, b.Store.GetChapter(two)!.BodyJson);
+        // A chapter whose create was refused keeps its later edits queued instead of sending them to fail.
+        var big = a.AddChapter(work);
+        a.SaveBody(big, Doc(new string('가', 1_400_000)), a.Store.LocalVersion(big, "body"));
+        await SyncAsync(a);
+        a.SaveTitle(big, "큰 장", a.Store.LocalVersion(big, "title"));
+        await SyncAsync(a);
+        Assert.Equal((null, 1, 1), (a.Store.GetChapter(big)!.DeletedAt, a.Sync.Status.Pending, a.Sync.Status.Errors));
 
         await a.Api!.RevokeDeviceAsync(b.DeviceId);
         Assert.False(await b.Sync.SyncNowAsync());

@@ -184,15 +184,17 @@ public class WorkspaceTests
         ws.AddImage(work, [1, 2], "표지.png");
         var doc = ws.CreateDocument(null, "메모");
         ws.SaveBody(ws.Store.ListChapters(doc)[0].Id, Doc("메모 글"), 0);
-        ws.CreateImageItem(null, "사진", [9], "p.jpg");
+        ws.AddImage(ws.CreateImageItem(null, "사진", [9], "p.jpg"), [8], "q.jpg");
+        ws.CreateImageItem(null, "사진", [7], "r.jpg");   // the same title: each picture keeps an entry of its own
         var gone = ws.CreateWork("지운 작품");
         ws.DeleteWork(gone);
 
         var zipPath = Path.Combine(Temp.Dir(), "backup.zip");
         var result = LibraryBackup.Write(ws.Store, zipPath);
-        Assert.Equal(new BackupResult(zipPath, 3, 3, 2, 0), result);
+        Assert.Equal(new BackupResult(zipPath, 4, 4, 4, 0), result);
         using var zip = ZipFile.OpenRead(zipPath);
         var names = zip.Entries.Select(e => e.FullName).ToHashSet();
+        Assert.Equal(zip.Entries.Count, names.Count);
         Assert.Superset(new HashSet<string>
         {
             "폴더/소설/000 첫 장.txt", "폴더/소설/작품 메모.txt", "폴더/소설/그림/표지.png", "메모.txt", "사진.jpg",

@@ -347,10 +347,11 @@ public sealed partial class DnImporter(Workspace ws)
             var chap = _ws.Store.GetChapter(chapter.Id);
             if (chap != null)
             {
-                var body = PlainTextDocument.ToPlainText(chap.BodyJson).Trim();
+                var lines = PlainTextDocument.ToPlainText(chap.BodyJson)
+                    .Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0);
                 // A body holding anything besides source addresses is user text and is not
                 // overwritten.
-                if (body.Length == 0 || body.StartsWith("원본 주소:", StringComparison.Ordinal))
+                if (lines.All(l => l.StartsWith("원본 주소:", StringComparison.Ordinal)))
                     _ws.SaveBody(chap.Id, ImageDocumentBody(item), _ws.Store.LocalVersion(chap.Id, "body"));
             }
         }

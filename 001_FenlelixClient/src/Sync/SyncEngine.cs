@@ -99,6 +99,7 @@ public sealed partial class SyncEngine : IAsyncDisposable
             // The old event stream is cancelled before the client changes, so no stream keeps
             // running against a replaced client.
             _sseCts?.Cancel();
+            _sseCts?.Dispose();
             _sseCts = null;
             // The previous client is disposed only if the engine created it. A client passed in
             // without owns stays the caller's.
@@ -381,7 +382,7 @@ public sealed partial class SyncEngine : IAsyncDisposable
             {
                 // A later edit to an entity whose create failed cannot be applied on the server,
                 // so the row stays queued.
-                if (row.Kind == "create" && blocked.Contains(row.EntityId)) continue;
+                if (blocked.Contains(row.EntityId)) continue;
                 if (row.Kind == "image")
                 {
                     var image = _store.GetImage(row.EntityId);
