@@ -66,7 +66,7 @@ public static class ManuscriptExport
     }
 
     private static string YamlEscape(string value) =>
-        value.IndexOfAny([':', '#', '"', '\'', '\n']) >= 0 ? "\"" + value.Replace("\"", "\\\"") + "\"" : value;
+        value.IndexOfAny([':', '#', '"', '\'', '\n']) >= 0 ? "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"" : value;
 
     public static string BlocksToText(string json, bool markdown)
     {
@@ -129,8 +129,9 @@ public static class ManuscriptExport
                 break;
             case "horizontalRule":
                 // Plain text uses three em dashes so the rule stays visible without Markdown
-                // rendering.
-                sb.Append(markdown ? "---" : "———");
+                // rendering. Markdown uses "***": "---" right under a paragraph would underline it
+                // as a heading.
+                sb.Append(markdown ? "***" : "———");
                 break;
         }
     }

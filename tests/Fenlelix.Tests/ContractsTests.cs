@@ -51,7 +51,9 @@ public class ContractsTests
         var id = Guid.Parse("11111111-2222-3333-4444-555555555555");
         var md = ManuscriptExport.ToMarkdown("작품: 하나", id, "첫 장", "draft", Rich);
         Assert.Equal("---\ntitle: 첫 장\nstatus: draft\nwork: \"작품: 하나\"\nid: " + id + "\n---\n\n"
-            + "### 장\n***굵게***\n끝\n- 하나\n  하나-b\n  1. 둘\n> 인용\n---", md.Replace("\r\n", "\n"));
+            + "### 장\n***굵게***\n끝\n- 하나\n  하나-b\n  1. 둘\n> 인용\n***", md.Replace("\r\n", "\n"));
+        // A rule right after a paragraph doesn't turn that paragraph into a heading.
+        Assert.Equal("앞\n***", ManuscriptExport.BlocksToText("""{"type":"doc","content":[{"type":"paragraph","content":[{"type":"text","text":"앞"}]},{"type":"horizontalRule"}]}""", markdown: true));
         var work = ManuscriptExport.ToMarkdownWork("w", [(id, "a", "done", Rich), (id, "b", "draft", Rich)]);
         Assert.Equal(2, work.Split("status: ").Length - 1);
         Assert.Contains("\n\n---\ntitle: b", work.Replace("\r\n", "\n"));
