@@ -118,7 +118,7 @@ public sealed class Workspace : IAsyncDisposable
     public WriteResult SaveTitle(Guid chapterId, string title, long expectedLv)
     {
         var t = (title ?? "").Trim();
-        if (t.Length > 500) t = t[..500];
+        if (t.Length > DocumentLimits.TitleMaxChars) t = t[..DocumentLimits.TitleMaxChars];
         var r = Store.SetTitle(chapterId, t, expectedLv);
         if (r.Changed || r.Stale) Changed();
         return r;
@@ -190,7 +190,7 @@ public sealed class Workspace : IAsyncDisposable
         var candidate = title + " (이어서)";
         // Example: a 495-character title plus the 6-character suffix is 501, cut to 500, which
         // drops the closing parenthesis.
-        return candidate.Length <= 500 ? candidate : candidate[..500];
+        return candidate.Length <= DocumentLimits.TitleMaxChars ? candidate : candidate[..DocumentLimits.TitleMaxChars];
     }
 
     public Guid? MergeWithNext(Guid chapterId)
@@ -354,7 +354,7 @@ public sealed class Workspace : IAsyncDisposable
     private static string ChapterTitle(string? value)
     {
         var t = (value ?? "").Trim();
-        return t.Length <= 500 ? t : t[..500];
+        return t.Length <= DocumentLimits.TitleMaxChars ? t : t[..DocumentLimits.TitleMaxChars];
     }
 
     private static string Clean(string? value, string fallback)
@@ -362,7 +362,7 @@ public sealed class Workspace : IAsyncDisposable
         var trimmed = (value ?? "").Trim();
         // Empty or whitespace-only input takes the fallback title.
         if (trimmed.Length == 0) return fallback;
-        return trimmed.Length <= 500 ? trimmed : trimmed[..500];
+        return trimmed.Length <= DocumentLimits.TitleMaxChars ? trimmed : trimmed[..DocumentLimits.TitleMaxChars];
     }
 
     /// <summary>Create a work (or, with kind "doc", a document) pre-filled with imported chapters.
@@ -655,7 +655,7 @@ public sealed class Workspace : IAsyncDisposable
         if (data.Length == 0) throw new ArgumentException("빈 이미지", nameof(data));
         // 20 MiB is 20,971,520 bytes. The message divides as integers: 25,000,000 bytes shows as
         // 23MB.
-        if (data.Length > 20 * 1024 * 1024)
+        if (data.Length > DocumentLimits.ImageMaxBytes)
             throw new InvalidOperationException($"이미지가 너무 큽니다 ({data.Length / (1024 * 1024)}MB). 20MB까지 넣을 수 있습니다.");
     }
 
