@@ -526,23 +526,5 @@ public sealed partial class DnImporter(Workspace ws)
 }
 
 /// <summary>서식 글에서 꺼낸 그림 하나: 자료와 확장자.</summary>
-public sealed record RtfPicture
-{
-    /// <summary>
-    /// Data is stored by reference, not copied.
-    /// </summary>
-    public RtfPicture(byte[] Data, string Extension)
-    {
-        this.Data = Data;
-        this.Extension = Extension;
-    }
-
-    public byte[] Data { get; init; }
-    public string Extension { get; init; }
-
-    public void Deconstruct(out byte[] Data, out string Extension)
-    {
-        Data = this.Data;
-        Extension = this.Extension;
-    }
-}
+/// <remarks>Data is stored by reference, not copied.</remarks>
+public sealed record RtfPicture(byte[] Data, string Extension);
