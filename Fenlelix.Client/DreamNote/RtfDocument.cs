@@ -85,7 +85,7 @@ public static class RtfDocument
         var skip = 0;                   // \u 뒤 대체 글자 건너뛰기 (\uc 폭)
         StringBuilder? pictHex = null;
         string? pictType = null;
-        var nonShape = false;
+        var optionalDestination = false;
 
         for (var i = 0; i < rtf.Length;)
         {
@@ -133,7 +133,7 @@ public static class RtfDocument
                 }
                 FlushBytes();
                 if (c is '\\' or '{' or '}') { i++; if (skip > 0) skip--; else AddText(c.ToString()); continue; }
-                if (c == '*') { nonShape = true; i++; continue; }
+                if (c == '*') { optionalDestination = true; i++; continue; }
                 // A backslash before a line end acts like \par.
                 if (c is '\n' or '\r') { i++; EndParagraph(); continue; }      // \<줄끝> = 단 끝
                 // Other symbols are one-character controls: \~ gives a no-break space and \_ a
@@ -153,7 +153,7 @@ public static class RtfDocument
 
                 // \* marks an optional destination; it is skipped unless it is shppict, whose
                 // picture is kept.
-                if (nonShape) { nonShape = false; if (word != "shppict") st.Skip = true; continue; }
+                if (optionalDestination) { optionalDestination = false; if (word != "shppict") st.Skip = true; continue; }
                 if (skip > 0 && word != "u") { skip--; continue; }
 
                 switch (word)
