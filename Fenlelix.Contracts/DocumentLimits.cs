@@ -1,6 +1,6 @@
 namespace Fenlelix.Contracts;
 
-/// <summary>服务端与 <c>data-model.md</c> / Principle IV 对齐的单一常量源（API 侧）。</summary>
+/// <summary>服务端与 <c>data-model.md</c> 对齐的单一常量源（API 侧）。</summary>
 public static class DocumentLimits
 {
     public const int BodyJsonMaxBytes = 4_194_304; // 4 MiB

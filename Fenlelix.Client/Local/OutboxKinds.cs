@@ -1,6 +1,6 @@
 namespace Fenlelix.Client.Local;
 
-/// <summary>출구 통 종류 문자열 — 클라우드 sync v1 규약의 op 어휘 (export-contract.md).</summary>
+/// <summary>outbox 종류 문자열 — 클라우드 sync v1 규약의 op 어휘 (export-contract.md).</summary>
 public static class OutboxKinds
 {
     /// <summary>

@@ -16,7 +16,7 @@ public sealed class RemoteChangeSet
     /// <summary>章一覧（件数・行の集合）が変わった作品。</summary>
     public HashSet<Guid> ChapterLists { get; } = [];
 
-    /// <summary>本文・欠点注記が変わった章。値は変わった欠点のキー（朗読・本文など。空は本文オブジェクトの丸ごと入替）。</summary>
+    /// <summary>フィールドが変わった章。値は変わったフィールドのキー（title・body など）。</summary>
     public Dictionary<Guid, HashSet<string>> ChapterFields { get; } = [];
 
     internal void Field(Guid chapterId, string field)
@@ -30,10 +30,10 @@ public sealed class RemoteChangeSet
     /// <summary>章別・作品別のトースト（既存棚の作品ページなどに流す）。</summary>
     public List<SyncNotice> Notices { get; } = [];
 
-    /// <summary>インベントリ（ホーム統計）が変わった。</summary>
+    /// <summary>日ごとの統計（ホーム統計）が変わった。</summary>
     public bool Stats { get; set; }
 
-    /// <summary>木・タイプスタンプ（章名）が変わった。</summary>
+    /// <summary>棚の木（フォルダと作品の置き場所）が変わった。</summary>
     public bool Tree { get; set; }
 
     /// <summary>
@@ -44,9 +44,9 @@ public sealed class RemoteChangeSet
         !FullRefresh && Works.Count == 0 && ChapterLists.Count == 0 && ChapterFields.Count == 0 && !Stats
         && Notices.Count == 0 && !Tree && WorkMemos.Count == 0 && Images.Count == 0;
 
-    /// <summary>キャンバスメモが変わった作品（KV 単位の取りこみ＝台帳の作品単位の取りこみとは別枠）。</summary>
+    /// <summary>作品メモが変わった作品（作品台帳の取りこみとは別枠）。</summary>
     public HashSet<Guid> WorkMemos { get; } = [];
 
-    /// <summary>本文画像が変わった章（その章の出所タグへ貼り替える送出。自分の画面だけの流れ＝章の再描画は要らない）。</summary>
+    /// <summary>画像が変わった章（章の再描画は要らない）。</summary>
     public HashSet<Guid> Images { get; } = [];
 }

@@ -12,5 +12,5 @@ public sealed record SyncStatus(
 public sealed record SyncNotice(
     SyncNoticeKind Kind,
     Guid? ChapterId,
-    string? Field,     // サーバー拒否は欠点セル(朗読など)のキー、競合は null
+    string? Field,     // 対象フィールドのキー(title など)、フィールドに依らない知らせは null
     string Message);
