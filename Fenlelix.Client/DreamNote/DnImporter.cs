@@ -465,7 +465,7 @@ public sealed partial class DnImporter(Workspace ws)
         foreach (var block in blocks)
         {
             var blockChars = PlainTextDocument.CountChars(
-                PlainTextDocument.ToPlainText(Wrap([block!.DeepClone()])), true);
+                PlainTextDocument.ToPlainText(Wrap([block.DeepClone()])), true);
             var blockBytes = System.Text.Encoding.UTF8.GetByteCount(
                 block.ToJsonString());
             // The current.Count check means every part holds at least one block, so a part can

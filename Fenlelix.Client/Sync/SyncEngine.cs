@@ -801,7 +801,7 @@ public sealed partial class SyncEngine : IAsyncDisposable
                 {
                     // Stat rows carry the day in Field as yyyy-MM-dd, parsed with the invariant
                     // culture.
-                    var day = DateOnly.ParseExact(row.Field!, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+                    var day = DateOnly.ParseExact(row.Field, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                     var stat = _store.GetStat(row.EntityId, day, _deviceId);
                     if (stat is null)
                     {
